@@ -1,10 +1,12 @@
 using System;
+using System.Net.Sockets;
+using System.Text;
 
 namespace SocketLib;
 
 public class TCPSocket
 {
-    private System.Net.Sockets.TcpClient mySocket = new System.Net.Sockets.TcpClient();
+    private TcpClient mySocket = new TcpClient();
 
     public string IP { get; set; }
     public int Port { get; set; }
@@ -30,7 +32,7 @@ public class TCPSocket
             {
                 mySocket.Close();
             }
-            mySocket = new System.Net.Sockets.TcpClient();
+            mySocket = new TcpClient();
             mySocket.Connect(IP, Port);
             mySocket.ReceiveTimeout = Timeout * 1000;
             mySocket.SendTimeout = Timeout * 1000;
@@ -85,7 +87,7 @@ public class TCPSocket
             
             if (mySocket.Connected)
             {
-                using (System.Net.Sockets.NetworkStream stream = mySocket.GetStream())
+                using (NetworkStream stream = mySocket.GetStream())
                 {
                     if (!stream.CanRead || !stream.CanWrite)
                     {
@@ -93,7 +95,7 @@ public class TCPSocket
                     }
                     
                     // Send command
-                    byte[] buffer = System.Text.Encoding.ASCII.GetBytes(command);
+                    byte[] buffer = Encoding.ASCII.GetBytes(command);
                     stream.Write(buffer, 0, buffer.Length);
                     stream.Flush();
                     
@@ -101,7 +103,7 @@ public class TCPSocket
                     byte[] responseBuffer = new byte[1024];
                     int bytesRead = stream.Read(responseBuffer, 0, responseBuffer.Length);
                     
-                    string response = System.Text.Encoding.ASCII.GetString(responseBuffer);
+                    string response = Encoding.ASCII.GetString(responseBuffer);
                     return response.Trim('\x00');
                 }
             }
